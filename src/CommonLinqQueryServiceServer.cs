@@ -103,7 +103,7 @@ public partial class CommonLinqQueryServiceServer(
                 {
                     context.CancellationToken.ThrowIfCancellationRequested();
                     var wrapped = CommonLinqWrappedAny.Pack(item);
-                    res.Data.Items.Add(wrapped.IsJson ? wrapped.Value : Any.Pack(wrapped));
+                    res.Data.Items.Add(wrapped.IsJson ? Any.Pack(wrapped) : wrapped.Value);
                 }
             }
             else

@@ -46,12 +46,12 @@ public class CommonLinqQueryServiceServerTests
     }
 
     [Fact]
-    public async Task GetAnyList_returns_the_json_of_each_item()
+    public async Task GetAnyList_returns_one_any_per_item()
     {
         var res = await Client().GetAnyListAsync(Request("fruits"));
 
         Assert.Equal((200, "OK"), (res.Status, res.Title));
-        Assert.Equal(["\"apple\"", "\"pear\""], res.Data.Items.Select(Json));
+        Assert.Equal(["\"apple\"", "\"pear\""], res.Data.Items.Select(item => Json(item.Unpack<CommonLinqWrappedAny>().Value)));
     }
 
     [Fact]
@@ -87,10 +87,12 @@ public class CommonLinqQueryServiceServerTests
         var client = Client(new Builder(() => new[] { new Int32Value { Value = 1 }, new Int32Value { Value = 2 } }.AsQueryable()));
 
         var wrapped = await client.GetWrappedAnyListAsync(Request("numbers"));
+        var anyList = await client.GetAnyListAsync(Request("numbers"));
         var streamed = await client.GetStreamAny(Request("numbers")).ResponseStream.ReadAllAsync().ToListAsync();
 
         Assert.All(wrapped.Data.Items, item => Assert.False(item.IsJson));
         Assert.Equal([1, 2], wrapped.Data.Items.Select(item => item.Value.Unpack<Int32Value>().Value));
+        Assert.Equal([1, 2], anyList.Data.Items.Select(item => item.Unpack<Int32Value>().Value));
         Assert.Equal([1, 2], streamed.Select(item => item.Unpack<Int32Value>().Value));
     }
 
