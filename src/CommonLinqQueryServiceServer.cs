@@ -186,7 +186,7 @@ public partial class CommonLinqQueryServiceServer(
 
         // There is no try/catch in the streaming methods, so build, enumeration or write failures
         // end the call with a gRPC error rather than a status field.
-        var result = await _contextFactory.BuildAsync(request, context.CancellationToken)!.ConfigureAwait(false);
+        var result = await _contextFactory.BuildAsync(request, context.CancellationToken).ConfigureAwait(false);
 
         if (result is IQueryable query)
         {
@@ -211,7 +211,7 @@ public partial class CommonLinqQueryServiceServer(
     {
         Log_StreamGetAll_Handling(request.DatasetOptions.OutputDatasetId);
 
-        var result = await _contextFactory.BuildAsync(request, context.CancellationToken)!.ConfigureAwait(false);
+        var result = await _contextFactory.BuildAsync(request, context.CancellationToken).ConfigureAwait(false);
 
         if (result is IQueryable query)
         {
@@ -219,8 +219,7 @@ public partial class CommonLinqQueryServiceServer(
             {
                 context.CancellationToken.ThrowIfCancellationRequested();
 
-                var wrapped = CommonLinqWrappedAny.Pack(item);
-                await responseStream.WriteAsync(wrapped).ConfigureAwait(false);
+                await responseStream.WriteAsync(CommonLinqWrappedAny.Pack(item)).ConfigureAwait(false);
             }
         }
         else
